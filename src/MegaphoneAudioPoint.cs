@@ -17,6 +17,7 @@ public class MegaphoneNetworkController : MonoBehaviour
     private Character overriddenCharacter; // Character whose voice source currently uses the Megaphone audio point.
     private VoiceObscuranceFilter voiceFilter; // Voice filter component controlled while the megaphone is active.
     private AudioSource voiceSource; // Voice AudioSource controlled while the megaphone is active.
+    public AudioSource VoiceSource => voiceSource; // Voice AudioSource read by the voice indicator.
     private Transform audioPoint; // Megaphone-side transform used as the replacement voice source position.
     private Camera cachedListenerCamera; // Cached camera used as the local listener position.
     private float nextCameraCheckTime; // Earliest time when the cached listener camera may be refreshed.
