@@ -89,12 +89,16 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             ConfigEntry<T> entry = new ConfigEntry<T>(this, section, key, defaultValue, configDescription);
+            entries.Add(entry);
             if (fileValues.TryGetValue((section, key), out string text))
             {
-                try { entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); }
+                try
+                {
+                    entry.Value = (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture); // saves the file
+                    return entry;
+                }
                 catch (FormatException) { }
             }
-            entries.Add(entry);
             Save();
             return entry;
         }
