@@ -339,8 +339,9 @@ public class MegaphoneNetworkController : MonoBehaviour
         PhotonView targetView = PhotonView.Find(characterViewID);
         if (targetView == null)
         {
-            // If playback stopped before RPC synchronization arrived, still clear any local override.
-            if (!enabled && overriddenCharacter != null)
+            // If playback stopped before RPC synchronization arrived, still clear any local override,
+            // also when the character was destroyed.
+            if (!enabled && !ReferenceEquals(overriddenCharacter, null))
             {
                 CharacterVoiceTransformProvider overriddenProvider = overriddenCharacter.refs.voicePositionProvider;
                 if (overriddenProvider != null && overriddenProvider.HasOverride)
@@ -353,6 +354,7 @@ public class MegaphoneNetworkController : MonoBehaviour
 
                 RestoreOriginalAudioSourceSettings(); // Restore AudioSource distance settings when playback ends.
                 RestoreOriginalEchoSettings(); // Restore Echo, Lowpass and Highpass settings when playback ends.
+                originalAudioSourceStateSaved = originalFilterStateSaved = false; // Drop the snapshots of a destroyed voice, which cannot be restored.
             }
 
             return;

@@ -442,11 +442,12 @@ public class MegaphoneNetworkController : MonoBehaviour
         if (characterView == null)
         {
             // Character not found (died/disconnected).
-            // If megaphone was disabled and we have a reference to the previous character, finish the override.
-            if (!enabled && overriddenCharacter != null)
+            // If megaphone was disabled and we have a reference to the previous character, finish the override,
+            // also when that character was destroyed.
+            if (!enabled && !ReferenceEquals(overriddenCharacter, null))
             {
                 // With the character gone, cleanup relies on the stored reference, and the saved
-                // audio and filter settings are restored.
+                // audio and filter settings are restored, or dropped when its voice was destroyed.
                 CharacterVoiceTransformProvider restoreProvider = overriddenCharacter.refs.voicePositionProvider;
                 if (restoreProvider != null && restoreProvider.HasOverride)
                 {
@@ -461,6 +462,8 @@ public class MegaphoneNetworkController : MonoBehaviour
 
                 RestoreOriginalAudioSourceSettings();
                 RestoreOriginalEchoSettings();
+                originalAudioSourceStateSaved = false;
+                originalFilterStateSaved = false;
             }
             return;
         }

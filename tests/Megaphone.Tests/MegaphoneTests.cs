@@ -60,6 +60,25 @@ public class MegaphoneTests : MegaphoneScene
         Assert.False(MegaphoneNetworkController.ActiveController);
     }
 
+    [Fact]
+    public void ReleaseAfterTheHolderIsGoneLeavesNoSnapshotForTheNextHolder()
+    {
+        megaphone.StartUsePrimary();
+        Object.Destroy(holder.gameObject);
+        megaphone.CancelUsePrimary();
+        Assert.False(MegaphoneNetworkController.ActiveController);
+
+        Character next = GameScene.NewCharacter("Next", Vector3.zero);
+        AudioSource nextVoice = next.refs.voice.GetComponent<AudioSource>();
+        nextVoice.volume = 0.6f;
+        megaphone.holderCharacter = next;
+        EngineLoop.Frame(1f);
+        megaphone.StartUsePrimary();
+        Assert.Equal(1.2f, nextVoice.volume, 5);
+        megaphone.CancelUsePrimary();
+        Assert.Equal(0.6f, nextVoice.volume, 5);
+    }
+
     [Theory]
     [InlineData(true, true)]
     [InlineData(true, false)]
