@@ -214,8 +214,7 @@ public class MegaphoneNetworkController : MonoBehaviour
 
         if (voiceSource != null)
         {
-            float megaphonePitch = MegaphoneCookingAudio.GetVoicePitch(gameObject);
-            voiceSource.pitch = megaphonePitch;
+            voiceSource.pitch = MegaphoneCookingAudio.GetVoicePitch(gameObject);
         }
 
         if (Time.unscaledTime >= nextCameraCheckTime || cachedListenerCamera == null)

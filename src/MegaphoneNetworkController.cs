@@ -287,8 +287,7 @@ public class MegaphoneNetworkController : MonoBehaviour
         {
             // Pitch is reassigned on every update, which is why the original pitch is saved and
             // restored.
-            float newPitch = MegaphoneCookingAudio.GetVoicePitch(gameObject);
-            voiceSource.pitch = newPitch;
+            voiceSource.pitch = MegaphoneCookingAudio.GetVoicePitch(gameObject);
         }
 
         // Find the listening camera once per second.

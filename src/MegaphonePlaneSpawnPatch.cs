@@ -44,9 +44,7 @@ public static class MegaphonePlaneSpawnPatch
         Vector3 position = new Vector3(27.5272f, 1.4505f, -374.124f); // Near the crashed plane wreckage location where the Megaphone intentionally spawns for early access to the communication system.
         try
         {
-            Item itemToSpawn;
-
-            if (!ItemDatabase.TryGetItem(78, out itemToSpawn) || itemToSpawn == null)
+            if (!ItemDatabase.TryGetItem(78, out Item itemToSpawn) || itemToSpawn == null)
             {
                 spawned = false;
                 Debug.LogError("[Megaphone] Item ID 78 not found!");
@@ -60,7 +58,7 @@ public static class MegaphonePlaneSpawnPatch
                 true
             );
 
-            Debug.Log($"[Megaphone] Spawned near the crashed plane!");
+            Debug.Log("[Megaphone] Spawned near the crashed plane!");
         }
         catch (Exception e)
         {

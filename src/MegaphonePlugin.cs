@@ -134,7 +134,7 @@ public class MegaphonePlugin : BaseUnityPlugin
         // Check that the Megaphone item exists.
         try
         {
-            bool foundById = ItemDatabase.TryGetItem((ushort)78, out Item item78);
+            bool foundById = ItemDatabase.TryGetItem(78, out Item item78);
             Logger.LogInfo("Megaphone ID 78 found: " + foundById);
 
             bool foundByName = ItemDatabase.TryGetItem("Megaphone", out Item itemByName);
