@@ -130,7 +130,7 @@ public class MegaphoneNetworkController : MonoBehaviour
         Debug.Log("[Megaphone] Original AudioSource settings restored");
     }
 
-    private void SaveOriginalEchoSettings()
+    private void SaveOriginalFilterSettings()
     {
         if (voiceFilter == null || voiceFilter.echo == null || voiceFilter.lowPass == null || voiceFilter.highPass == null || originalFilterStateSaved)
             return;
@@ -149,7 +149,7 @@ public class MegaphoneNetworkController : MonoBehaviour
         originalFilterStateSaved = true; // Prevent repeated capture of the original filter state.
     }
 
-    private void RestoreOriginalEchoSettings()
+    private void RestoreOriginalFilterSettings()
     {
         if (voiceFilter == null || voiceFilter.echo == null || voiceFilter.lowPass == null || voiceFilter.highPass == null || !originalFilterStateSaved)
             return;
@@ -352,7 +352,7 @@ public class MegaphoneNetworkController : MonoBehaviour
                     ActiveController = null;
 
                 RestoreOriginalAudioSourceSettings(); // Restore AudioSource distance settings when playback ends.
-                RestoreOriginalEchoSettings(); // Restore Echo, Lowpass and Highpass settings when playback ends.
+                RestoreOriginalFilterSettings(); // Restore Echo, Lowpass and Highpass settings when playback ends.
                 originalAudioSourceStateSaved = originalFilterStateSaved = false; // Drop the snapshots of a destroyed voice, which cannot be restored.
             }
 
@@ -380,7 +380,7 @@ public class MegaphoneNetworkController : MonoBehaviour
             if (enabled)
             {
                 SaveOriginalAudioSourceSettings(); // Save the original AudioSource distance settings before megaphone playback.
-                SaveOriginalEchoSettings(); // Save the original Echo, Lowpass and Highpass settings before megaphone playback.
+                SaveOriginalFilterSettings(); // Save the original Echo, Lowpass and Highpass settings before megaphone playback.
                 ApplyMegaphoneDistance();
             }
         }
@@ -422,7 +422,7 @@ public class MegaphoneNetworkController : MonoBehaviour
                     ActiveController = null;
 
                 RestoreOriginalAudioSourceSettings(); // Restore AudioSource distance settings after megaphone playback ends.
-                RestoreOriginalEchoSettings(); // Restore Echo, Lowpass and Highpass settings after megaphone playback ends.
+                RestoreOriginalFilterSettings(); // Restore Echo, Lowpass and Highpass settings after megaphone playback ends.
             }
         }
     }

@@ -174,7 +174,7 @@ public class MegaphoneNetworkController : MonoBehaviour
         Debug.Log("[Megaphone] Original AudioSource settings restored");
     }
 
-    private void SaveOriginalEchoSettings()
+    private void SaveOriginalFilterSettings()
     {
         if (voiceFilter == null || voiceFilter.echo == null ||
             voiceFilter.lowPass == null || voiceFilter.highPass == null ||
@@ -195,7 +195,7 @@ public class MegaphoneNetworkController : MonoBehaviour
         originalFilterStateSaved = true;
     }
 
-    private void RestoreOriginalEchoSettings()
+    private void RestoreOriginalFilterSettings()
     {
         if (voiceFilter == null || voiceFilter.echo == null ||
             voiceFilter.lowPass == null || voiceFilter.highPass == null ||
@@ -460,7 +460,7 @@ public class MegaphoneNetworkController : MonoBehaviour
                 }
 
                 RestoreOriginalAudioSourceSettings();
-                RestoreOriginalEchoSettings();
+                RestoreOriginalFilterSettings();
                 originalAudioSourceStateSaved = false;
                 originalFilterStateSaved = false;
             }
@@ -494,7 +494,7 @@ public class MegaphoneNetworkController : MonoBehaviour
                 // Both snapshots are taken before the range change, because ApplyMegaphoneDistance
                 // reads originalVolume.
                 SaveOriginalAudioSourceSettings();
-                SaveOriginalEchoSettings();
+                SaveOriginalFilterSettings();
                 ApplyMegaphoneDistance();
             }
         }
@@ -548,7 +548,7 @@ public class MegaphoneNetworkController : MonoBehaviour
                 // Audio is restored only after the override has been handled, and only for the
                 // character this controller overrode.
                 RestoreOriginalAudioSourceSettings();
-                RestoreOriginalEchoSettings();
+                RestoreOriginalFilterSettings();
             }
         }
     }
